@@ -161,7 +161,9 @@ namespace EvvoFen
             }
             catch (Exception ex)
             {
-                System.IO.File.WriteAllText(@"C:\Error.log", ex.ToString());                
+                LastErrorString = ex.Message;
+                LastError = ex.HResult;
+                throw;
             }
 
         }

@@ -109,6 +109,7 @@ namespace EvvoFen
             }
             srv.Port = port;
 
+            Mailer.SmtpServers.Clear();
             Mailer.SmtpServers.Add(srv);
 
             if (isPop)

@@ -58,6 +58,7 @@ namespace EvvoFen.Tests
             smtp.Connected += () => events.Add("connected");
             smtp.Disconnected += () => events.Add("disconnected");
             smtp.Progress += (messageNo, messageCount, bytes, estimated) => { sent = bytes; total = estimated; };
+            Assert.Throws<MailBeeException>(() => smtp.Connect(Host, 26, User, Password));
             smtp.Connect(Host, 25, User, Password);
             smtp.SendMessage(Eml(subject));
             smtp.Disconnect();
@@ -127,6 +128,7 @@ namespace EvvoFen.Tests
             pop.RetrieveMessage(i);
             var file = Path.GetTempFileName();
             pop.SaveMessage(i, file);
+            Assert.ThrowsAny<IOException>(() => pop.SaveMessage(i, Path.Combine(file, "x.eml")));
             pop.Disconnect();
             Assert.Equal(i + 1, messageNo);
             Assert.True(received > 0 && estimated >= received, $"{received} of {estimated} bytes");
