@@ -97,9 +97,9 @@ namespace EvvoFen
         public void Connect(string host, int port, string logonName, string logonPassword, string popHost = "", int popPort = 0, string popLogonName = "", string popLogonPassword = "")
         {
             SmtpServer srv;
-            bool isPop = !string.IsNullOrEmpty(popHost);
+            bool popBeforeSmtp = !string.IsNullOrEmpty(popHost);
 
-            if (isPop)
+            if (popBeforeSmtp)
             {
                 srv = new SmtpServer(host);
             }
@@ -112,7 +112,7 @@ namespace EvvoFen
             Mailer.SmtpServers.Clear();
             Mailer.SmtpServers.Add(srv);
 
-            if (isPop)
+            if (popBeforeSmtp)
             {
                 Mailer.AuthPopBeforeSmtp(popHost, popPort, popLogonName, popLogonPassword);
             } 
